@@ -191,6 +191,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
     static readonly int PropertyIdMeshTrailBaseColorTex = Shader.PropertyToID("_MeshTrailBaseColorTex");
 
     const int ThreadGroupSize = 64;
+    const int AnimatedParametersTextureWidth = 128;
     const int MaxSubSampling = 10;
 
     //===============================
@@ -380,7 +381,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         int particleGroupcount;
         int vorticesGroupcount;
 
-        if (m_timeToEmitParticles >= 0.0f && positionChanged) //if position not changed, do not emit - mesh trail had have one good point at least
+        if ((Application.isPlaying ? m_timeToEmitParticles <= 0.0f : m_timeToEmitParticles >= 0.0f) && positionChanged) //if position not changed, do not emit - mesh trail had have one good point at least
         {
             emitParticles = true;
 
@@ -666,6 +667,38 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         }
     }
 
+    // Curve c of the curves is baked into channel c, over normalized lifetime (0..1) or over 0..maxTime
+    static Texture2D CreateAnimatedParametersTexture(AnimationCurve[] curves, int channelCount, TextureWrapMode wrapMode, float maxTime = 1.0f)
+    {
+        var texture = new Texture2D(AnimatedParametersTextureWidth, 1, TextureFormat.RGBAFloat, false);
+        texture.wrapMode = wrapMode;
+        texture.hideFlags = HideFlags.DontSave;
+
+        var values = new float[4];
+        for (int x = 0; x < AnimatedParametersTextureWidth; ++x)
+        {
+            float time = maxTime * x / (AnimatedParametersTextureWidth - 1);
+            for (int c = 0; c < channelCount; ++c)
+            {
+                values[c] = curves?[c]?.Evaluate(time) ?? 1.0f;
+            }
+            texture.SetPixel(x, 0, new Color(values[0], values[1], values[2], values[3]));
+        }
+        texture.Apply();
+        return texture;
+    }
+
+    static Texture2D CreateAnimatedParametersTexture(AnimationCurve[] curves, int channelCount, TextureWrapMode wrapMode, out float maxTime)
+    {
+        maxTime = 0.0f;
+        for (int c = 0; c < channelCount; ++c)
+        {
+            var keys = curves?[c]?.keys;
+            maxTime = Mathf.Max(maxTime, keys != null ? keys[keys.Length - 1].time : 1.0f);
+        }
+        return CreateAnimatedParametersTexture(curves, channelCount, wrapMode, maxTime);
+    }
+
     void RuntimeInitialize()
     {
         m_clear = true;
@@ -931,7 +964,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         var uv = mesh.uv;
         var colors = mesh.colors;
 
-        float[] weights = GetTrianglesWeight(triangles, vertices, uv, colors);
+        float[] weights = GetTrianglesWeight(triangles, vertices, uv, colors, useVertexColors);
 
         if (DensityTexture != null)
         {
