@@ -130,7 +130,7 @@ namespace UnityEngine
 
         int Wrap(int i, int size)
         {
-            return wrapMode == TextureWrapMode.Repeat ? (i % size + size) % size : Math.Min(Math.Max(i, 0), size - 1);
+            return wrapMode == TextureWrapMode.Repeat ? (i % size + size) % size : Mathf.Clamp(i, 0, size - 1);
         }
     }
 
