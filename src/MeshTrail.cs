@@ -364,6 +364,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         bool positionChanged = thisPosition != m_previousPosition;
         m_previousPosition = thisPosition;
 
+        var previousCameraPosition = m_previousCameraPosition;
         bool cameraPositionChanged = m_previousCameraPosition != cameraPosition;
         m_previousCameraPosition = cameraPosition;
 
@@ -383,8 +384,6 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
 
         if ((Application.isPlaying ? m_timeToEmitParticles <= 0.0f : m_timeToEmitParticles >= 0.0f) && positionChanged) //if position not changed, do not emit - mesh trail had have one good point at least
         {
-            emitParticles = true;
-
             var lastEmitPosition = Application.isPlaying ? m_emitters[0].Position : m_emitters[0].LastEmittedParticlePosition;
             var emitterPosition = (Renderer != null && Renderer is SkinnedMeshRenderer) ? UseEngineSkinPose ? m_emitters[0].WorldPosition : m_emitters[0].Position : transform.position;
 
@@ -413,9 +412,9 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
                     m_timeToEmitParticles = -timeToEmitParticles + randomTime;
                 }
 
-                if (CameraVelocityInheritance != 0f && cameraPositionChanged && m_previousCameraPosition != null)
+                if (CameraVelocityInheritance != 0f && cameraPositionChanged && previousCameraPosition != null)
                 {
-                    var cameraInheritedPositionDelta = CameraVelocityInheritance * (currentState.BoundsMin - cameraPosition);
+                    var cameraInheritedPositionDelta = CameraVelocityInheritance * (previousCameraPosition.Value - cameraPosition);
                     var cameraInheritedPositionDeltaLength = cameraInheritedPositionDelta.magnitude;
                     commandBuffer.SetComputeVectorParam(m_computeShader, PropertyId_CameraInheritedPositionDelta_CameraInheritedPositionDeltaLength, new Vector4(cameraInheritedPositionDelta.x, cameraInheritedPositionDelta.y, cameraInheritedPositionDelta.z, cameraInheritedPositionDeltaLength));
                 }
@@ -611,6 +610,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
             {
                 indices[i] = i;
             }
+            m_renderMesh.SetVertices(new Vector3[m_totalParticleCount]);
             m_renderMesh.SetIndices(indices, MeshTopology.Points, 0);
         }
 
@@ -704,7 +704,9 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         m_clear = true;
 
         DestroyASAP(ref m_renderMesh);
-        DestroyASAP(ref m_mesh);
+        if (SourceMesh != null && m_mesh == SourceMesh.sharedMesh)
+            m_mesh = null;
+        LMPoolHelper<Mesh>.ReturnElement(ref m_mesh);
 
         m_runtimeInitialized = true;
         var meshFilter = gameObject.GetComponent<MeshFilter>();
@@ -891,10 +893,12 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
 
     void Cleanup()
     {
+        if (SourceMesh != null && m_mesh == SourceMesh.sharedMesh)
+            m_mesh = null;
         LMPoolHelper<Mesh>.ReturnElement(ref m_mesh);
 
         var filter = gameObject.GetComponent<MeshFilter>();
-        if (filter == null)
+        if (filter != null)
         {
             DestroyASAP(ref m_meshFilter);
         }

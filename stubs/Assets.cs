@@ -56,9 +56,13 @@ namespace UnityEngine
             this.triangles = triangles;
         }
 
-        // One submesh is kept.
+        // One submesh is kept. As in the engine, indices beyond the vertices are refused.
         public void SetIndices(int[] indices, MeshTopology topology, int submesh)
         {
+            if (Array.Exists(indices, index => index >= vertices.Length))
+            {
+                return;
+            }
             m_indices = indices;
             m_topology = topology;
         }

@@ -136,6 +136,7 @@ public class MeshTrailTests
         Assert.True(trail.Material.IsKeywordEnabled("_VFX_LOCAL_SPACE"));
         Assert.Equal(200, Buffer(first, "_Particles").count);
         Assert.Equal(new[] { 1, 4, 1 }, new[] { Groups(first, "ClearState"), Groups(first, "ClearParticles"), Groups(first, "ClearVortices") });
+        Assert.Equal(4, Groups(first, "UpdateParticles"));
         Assert.Equal(new[] { 1f, 2f, 3f }, Emitter(Step(trail, s_camera))[0..3]);
         Assert.Equal(new Color(1, 1, 1, 1), Texture(Block(trail), "_MeshTrailLifetimeAdditiveVelocityTex").GetPixel(0, 0));
     }
@@ -162,6 +163,8 @@ public class MeshTrailTests
         var matrices = (Matrix4x4[])Find(commandBuffer, "SetBufferData").Single()[1];
         Assert.Equal(new[] { Matrix4x4.Translate(new Vector3(1, 0, 0)), Matrix4x4.Translate(new Vector3(0, 8, 0)) }, matrices);
 
+        trail.Reinitialize();
+        Step(trail, s_camera);
         Object.DestroyImmediate(trail);
         Assert.Same(pooled, LMPoolHelper<Mesh>.GetElement(mesh => { }));
     }
@@ -212,6 +215,7 @@ public class MeshTrailTests
         trail.MaxParticleCount = 1000;
         trail.ParticlesPerSecond = 100;
         trail.BoundsExtentsMultiplier = new Vector3(2, 1, 1);
+        trail.CameraVelocityInheritance = 0.5f;
         Step(trail, s_camera);
         Assert.Equal(new Vector3(0.01f, 0.01f, 0.01f), trail.GetMeshTrailBounds().extents);
 
@@ -221,6 +225,8 @@ public class MeshTrailTests
         Assert.Equal(100, trail.ParticleCount);
         Assert.Equal(new[] { 1, 150, 1, 100 }, Find(commandBuffer, "SetComputeIntParams").Single()[2]);
         Assert.Equal(new[] { 1, 2, 3, 2 }, new[] { "EmitNewParticles", "UpdateParticles", "Step2-UpdateVortexBuffer", "Step3-VerticesUpdate" }.Select(kernel => Groups(commandBuffer, kernel)));
+        var cameraDelta = Shader.PropertyToID("Float3Params_CameraInheritedPositionDelta_CameraInheritedPositionDeltaLength");
+        Assert.Equal(new Vector4(0, 0, -0.5f, 0.5f), Find(commandBuffer, "SetComputeVectorParam").Single(args => (int)args[1] == cameraDelta)[2]);
         Assert.Equal(new Vector3(0.02f, 0.01f, 0.01f), trail.GetMeshTrailBounds().extents);
     }
 
@@ -305,6 +311,7 @@ public class MeshTrailTests
         trail.PropertyChanged();
         Step(trail, s_movedCamera);
         Assert.NotSame(mesh, RenderMesh(trail));
+        Assert.True(trail.SourceMesh.sharedMesh);
     }
 
     [Fact]
@@ -337,6 +344,7 @@ public class MeshTrailTests
         Assert.False(mesh);
         Assert.False(texture);
         Assert.Null(gameObject.GetComponent<MeshTrail>());
+        Assert.NotSame(trail.SourceMesh.sharedMesh, LMPoolHelper<Mesh>.GetElement(element => { }));
     }
 
     [Fact]
