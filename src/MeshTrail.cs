@@ -74,6 +74,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
     Matrix4x4[] m_bindPoses;
 
     Mesh m_mesh;
+    bool m_meshIsPooled;
     Material m_visualizerMaterial;
     MeshFilter m_meshFilter;
     Mesh m_renderMesh;
@@ -704,9 +705,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         m_clear = true;
 
         DestroyASAP(ref m_renderMesh);
-        if (SourceMesh != null && m_mesh == SourceMesh.sharedMesh)
-            m_mesh = null;
-        LMPoolHelper<Mesh>.ReturnElement(ref m_mesh);
+        ReleaseMesh();
 
         m_runtimeInitialized = true;
         var meshFilter = gameObject.GetComponent<MeshFilter>();
@@ -734,6 +733,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
             if (SourceSkinnedMesh.sharedMesh != null)
             {
                 m_mesh = LMPoolHelper<Mesh>.GetElement(CreateMeshHandler);
+                m_meshIsPooled = true;
                 void CreateMeshHandler(Mesh element)
                 {
                     element.name = "MeshTrail";
@@ -891,11 +891,20 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         Cleanup();
     }
 
+    // The source mesh is the user's: only a mesh taken from the pool goes back to it
+    void ReleaseMesh()
+    {
+        if (!m_meshIsPooled)
+        {
+            m_mesh = null;
+        }
+        m_meshIsPooled = false;
+        LMPoolHelper<Mesh>.ReturnElement(ref m_mesh);
+    }
+
     void Cleanup()
     {
-        if (SourceMesh != null && m_mesh == SourceMesh.sharedMesh)
-            m_mesh = null;
-        LMPoolHelper<Mesh>.ReturnElement(ref m_mesh);
+        ReleaseMesh();
 
         var filter = gameObject.GetComponent<MeshFilter>();
         if (filter != null)
