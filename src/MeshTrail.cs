@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Random = UnityEngine.Random;
-using TKMatrix = UnityEngine.Matrix4x4;
 using Timeline;
 
 [ExecuteInEditMode]
@@ -663,7 +662,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
 
         if (m_skinningMatricesBuffer == null)
         {
-            m_skinningMatricesBuffer = new ComputeBuffer(skinningMatricesCount, Marshal.SizeOf(typeof(TKMatrix)));
+            m_skinningMatricesBuffer = new ComputeBuffer(skinningMatricesCount, Marshal.SizeOf(typeof(Matrix4x4)));
             m_skinningMatricesBufferData = new Matrix4x4[m_skinningMatricesBuffer.count];
         }
     }
