@@ -387,7 +387,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
             var lastEmitPosition = Application.isPlaying ? m_emitters[0].Position : m_emitters[0].LastEmittedParticlePosition;
             var emitterPosition = (Renderer != null && Renderer is SkinnedMeshRenderer) ? UseEngineSkinPose ? m_emitters[0].WorldPosition : m_emitters[0].Position : transform.position;
 
-            int effectiveParticlesPerSecond = cameraPositionChanged == true ? ParticlesPerSecond : 1;//if camera not change, do not calculate particle count based on camera movement
+            int effectiveParticlesPerSecond = cameraPositionChanged ? ParticlesPerSecond : 1;//if camera not change, do not calculate particle count based on camera movement
 
             var particlesToEmit = Mathf.CeilToInt(effectiveParticlesPerSecond * (emitterPosition - lastEmitPosition).magnitude);
 
@@ -401,7 +401,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
                 m_firstParticleIndex = (m_firstParticleIndex + particlesToEmit) % m_effectiveMaxParticleCount;
 
                 float timeToEmitParticles = 1.0f / effectiveParticlesPerSecond;
-                float randomTime = UnityEngine.Random.Range(0, ((1.0f / effectiveParticlesPerSecond) / m_effectiveTrailCount));
+                float randomTime = UnityEngine.Random.Range(0, timeToEmitParticles / m_effectiveTrailCount);
 
                 if (Application.isPlaying)
                 {
@@ -509,15 +509,10 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         Bounds worldSpaceBounds = GetMeshTrailBounds();
         // extent addition include particle width and render as quad opportunity, can be directly defined by user
         {
-            Vector3 distanceDelta;
-            distanceDelta.x = BoundsExtentsMultiplier.x;
-            distanceDelta.y = BoundsExtentsMultiplier.y;
-            distanceDelta.z = BoundsExtentsMultiplier.z;
-
             Vector3 extents = worldSpaceBounds.extents;
-            extents.x *= distanceDelta.x;
-            extents.y *= distanceDelta.y;
-            extents.z *= distanceDelta.z;
+            extents.x *= BoundsExtentsMultiplier.x;
+            extents.y *= BoundsExtentsMultiplier.y;
+            extents.z *= BoundsExtentsMultiplier.z;
             extents.x = Mathf.Max(extents.x, 0.01f);
             extents.y = Mathf.Max(extents.y, 0.01f);
             extents.z = Mathf.Max(extents.z, 0.01f);
@@ -1072,7 +1067,6 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
     float[] GetNormalsWeight(int[] indices, Vector3[] vertices, Vector2[] uvs)
     {
         float[] weights = new float[indices.Length / 3];
-        Texture2D texture = DensityTexture as Texture2D;
         for (int i = 0; i < indices.Length; i += 3)
         {
             Vector3 posA = vertices[indices[i]];
@@ -1083,9 +1077,9 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
             var b = posC - posA;
             var normal = Vector3.Cross(a, b).normalized;
 
-            var weigthA = texture.GetPixelBilinear(uvs[indices[i]].x, uvs[indices[i]].y).r;
-            var weigthB = texture.GetPixelBilinear(uvs[indices[i + 1]].x, uvs[indices[i + 1]].y).r;
-            var weigthC = texture.GetPixelBilinear(uvs[indices[i + 2]].x, uvs[indices[i + 2]].y).r;
+            var weigthA = DensityTexture.GetPixelBilinear(uvs[indices[i]].x, uvs[indices[i]].y).r;
+            var weigthB = DensityTexture.GetPixelBilinear(uvs[indices[i + 1]].x, uvs[indices[i + 1]].y).r;
+            var weigthC = DensityTexture.GetPixelBilinear(uvs[indices[i + 2]].x, uvs[indices[i + 2]].y).r;
             weights[i / 3] = (weigthA + weigthB + weigthC) / 3.0f;
 
             if (weights[i / 3] == 0.0f || !InverseDensityTexture)
@@ -1098,8 +1092,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
 
     float[] GetTrianglesWeight(int[] indices, Vector3[] vertices, Vector2[] uvs, Color[] colors, bool useVertexColor = false)
     {
-        int iCount = indices.Length / 3;
-        var weights = new float[iCount];
+        var weights = new float[indices.Length / 3];
         for (int i = 0; i < indices.Length; i += 3)
         {
             Vector3 posA = vertices[indices[i]];
