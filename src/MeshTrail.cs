@@ -24,7 +24,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
     public bool useVertexColors;
 
     public float Width;
-    [Range(1, 10)] public int SubSampling;
+    [Range(1, MaxSubSampling)] public int SubSampling;
 
     public int TrailCount;
     public int MaxParticleCount;
@@ -419,7 +419,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
                     commandBuffer.SetComputeVectorParam(m_computeShader, PropertyId_CameraInheritedPositionDelta_CameraInheritedPositionDeltaLength, new Vector4(cameraInheritedPositionDelta.x, cameraInheritedPositionDelta.y, cameraInheritedPositionDelta.z, cameraInheritedPositionDeltaLength));
                 }
 
-                if (lastEmitPosition != new Vector3(0.0f, 0.0f, 0.0f))
+                if (lastEmitPosition != Vector3.zero)
                 {
                     var diff = (emitterPosition - lastEmitPosition) / Time.deltaTime;
 
