@@ -1024,7 +1024,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         var jBoneIndex = GetBoneIndexWithLargestWeight(jBoneWeight);
         var kBoneIndex = GetBoneIndexWithLargestWeight(kBoneWeight);
 
-        Vector2 uvv = default;
+        Vector2 emitterUv = default;
         {
             if (UseEngineSkinPose)
             {
@@ -1043,7 +1043,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
                 var uvA = uv[triangles[bestTriangleIndex * 3 + 0]];
                 var uvB = uv[triangles[bestTriangleIndex * 3 + 1]];
                 var uvC = uv[triangles[bestTriangleIndex * 3 + 2]];
-                uvv = (uvA + uvB + uvC) / 3;
+                emitterUv = (uvA + uvB + uvC) / 3;
             }
         }
 
@@ -1057,7 +1057,7 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
         {
             Position = position,
             SkinningMatrixIndex = 0,
-            Uv = uvv,
+            Uv = emitterUv,
             WorldPosition = emitter.WorldPosition
         };
 
@@ -1077,10 +1077,10 @@ public partial class MeshTrail : MonoBehaviour, IDisposable
             var b = posC - posA;
             var normal = Vector3.Cross(a, b).normalized;
 
-            var weigthA = DensityTexture.GetPixelBilinear(uvs[indices[i]].x, uvs[indices[i]].y).r;
-            var weigthB = DensityTexture.GetPixelBilinear(uvs[indices[i + 1]].x, uvs[indices[i + 1]].y).r;
-            var weigthC = DensityTexture.GetPixelBilinear(uvs[indices[i + 2]].x, uvs[indices[i + 2]].y).r;
-            weights[i / 3] = (weigthA + weigthB + weigthC) / 3.0f;
+            var weightA = DensityTexture.GetPixelBilinear(uvs[indices[i]].x, uvs[indices[i]].y).r;
+            var weightB = DensityTexture.GetPixelBilinear(uvs[indices[i + 1]].x, uvs[indices[i + 1]].y).r;
+            var weightC = DensityTexture.GetPixelBilinear(uvs[indices[i + 2]].x, uvs[indices[i + 2]].y).r;
+            weights[i / 3] = (weightA + weightB + weightC) / 3.0f;
 
             if (weights[i / 3] == 0.0f || !InverseDensityTexture)
             {
